@@ -1,0 +1,2 @@
+namespace TORLARIA.Setup.UI.Services;
+public enum SetupAction { Install, Repair, Modify, Remove }
