@@ -26,7 +26,7 @@ public sealed class InstallationService
     public IReadOnlyList<InstallationRecord> DetectInstallations()
     {
         var results=new List<InstallationRecord>();
-        foreach(InstallScope scope in Enum.GetValues<InstallScope>()) {
+        foreach(InstallScope scope in Enum.GetValues<InstallScope>().Distinct()) {
             using (RegistryKey hive=env.OpenHive(scope,RegistryView.Registry64)) {
                 using (RegistryKey? primary=hive.OpenSubKey(env.RegistryKeyPath)) {
                     string? directory=primary?.GetValue("InstallLocation") as string;
