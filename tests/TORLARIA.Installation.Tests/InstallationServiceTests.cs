@@ -168,5 +168,9 @@ public sealed class InstallationServiceTests : IDisposable
         var options = new InstallOptions { Directory = legacyDirectory, Scope = InstallScope.Machine };
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => legacyService.InstallAsync(Payload("2.0.0"), options, null, CancellationToken.None));
         Assert.Contains("Inno Setup", refused.Message);
+        options.MigrateInno = true;
+        refused = await Assert.ThrowsAsync<InvalidOperationException>(() => legacyService.InstallAsync(Payload("2.0.0"), options, null, CancellationToken.None));
+        Assert.Contains("could not be verified", refused.Message);
+        Assert.True(Assert.Single(legacyService.DetectInstallations()).IsLegacyInno);
     }
 }

@@ -31,6 +31,7 @@ public sealed class SetupLog : IDisposable
     {
         lock (gate)
         {
+            writer.BaseStream.Seek(0, SeekOrigin.End);
             writer.WriteLine(JsonSerializer.Serialize(new
             {
                 timestamp = DateTimeOffset.UtcNow, level, message, percent
