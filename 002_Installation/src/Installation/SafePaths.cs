@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace TORLARIA.Installation;
 
 /// <summary>Path rules for files TORLARIA owns: no escaping relative paths, no reparse points, verified hashes.</summary>
-internal static class SafePaths
+public static class SafePaths
 {
     public static string InstallationDirectory(string directory)
     {

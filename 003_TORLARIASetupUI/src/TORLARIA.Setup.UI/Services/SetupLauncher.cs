@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Media;
@@ -143,14 +142,14 @@ public static class SetupLauncher
     {
         if (arguments.Directory is not null)
         {
-            return installations.FirstOrDefault(record => SamePath(record.Directory, arguments.Directory)
+            return installations.FirstOrDefault(record => SafePaths.Same(record.Directory, arguments.Directory)
                 && (!arguments.ScopeSpecified || record.Scope == arguments.Scope));
         }
 
         if (uninstall)
         {
             var launcher = arguments.BootstrapSource ?? Environment.ProcessPath;
-            var owner = installations.FirstOrDefault(record => launcher is not null && IsWithin(record.Directory, launcher));
+            var owner = installations.FirstOrDefault(record => launcher is not null && SafePaths.Within(record.Directory, launcher));
             if (owner is not null)
             {
                 return owner;
@@ -290,7 +289,7 @@ public static class SetupLauncher
     {
         var launcher = Environment.ProcessPath;
         var installation = SelectInstallation(service.DetectInstallations(), arguments, true);
-        if (launcher is null || installation is null || !IsWithin(installation.Directory, launcher))
+        if (launcher is null || installation is null || !SafePaths.Within(installation.Directory, launcher))
         {
             return false;
         }
@@ -320,7 +319,7 @@ public static class SetupLauncher
         start.ArgumentList.Add("/bootstrap-source=" + launcher);
         start.ArgumentList.Add("/bootstrap-directory=" + temporary);
         start.ArgumentList.Add("/bootstrap-parent=" + Environment.ProcessId);
-        start.ArgumentList.Add("/bootstrap-sha=" + HashFile(launcher));
+        start.ArgumentList.Add("/bootstrap-sha=" + SafePaths.Hash(launcher));
         log.Write("Info", "Starting the uninstaller from a temporary copy: " + copy);
         using var process = Process.Start(start);
         return true;
@@ -330,8 +329,8 @@ public static class SetupLauncher
     private static string? VerifiedBootstrapDirectory(SetupArguments arguments)
     {
         var self = Environment.ProcessPath;
-        if (self is null || !SamePath(Path.GetDirectoryName(self)!, arguments.BootstrapDirectory!)
-            || !string.Equals(HashFile(self), arguments.BootstrapSha, StringComparison.OrdinalIgnoreCase))
+        if (self is null || !SafePaths.Same(Path.GetDirectoryName(self)!, arguments.BootstrapDirectory!)
+            || !SafePaths.HasHash(self, arguments.BootstrapSha!))
         {
             return null;
         }
@@ -356,7 +355,7 @@ public static class SetupLauncher
             var source = arguments.BootstrapSource!;
             try
             {
-                if (File.Exists(source) && string.Equals(HashFile(source), arguments.BootstrapSha, StringComparison.OrdinalIgnoreCase))
+                if (SafePaths.HasHash(source, arguments.BootstrapSha!))
                 {
                     File.Delete(source);
                 }
@@ -396,27 +395,6 @@ public static class SetupLauncher
         {
             log.TryWrite("Warning", "The temporary uninstaller folder could not be scheduled for removal: " + bootstrapDirectory + " (" + exception.Message + ")");
         }
-    }
-
-    private static string HashFile(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream));
-    }
-
-    private static bool SamePath(string first, string second)
-    {
-        return string.Equals(Normalize(first), Normalize(second), StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static bool IsWithin(string directory, string path)
-    {
-        return Normalize(path).StartsWith(Normalize(directory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static string Normalize(string path)
-    {
-        return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
     }
 
     /// <summary>Quotes one argument so that the Windows command-line parser reads it back unchanged.</summary>
