@@ -74,6 +74,20 @@ public sealed class PowerShellIntegrationTests : IDisposable
     }
 
     [Fact]
+    public void AnExistingProfileWithoutAByteOrderMarkGetsOneForANonAsciiModulePath()
+    {
+        var service = new InstallationService(env).PowerShellIntegration;
+        string müller = Path.Combine(root, "Müller", "TORLARIA.PowerShellIntegration.psm1");
+        Directory.CreateDirectory(Path.GetDirectoryName(windowsProfile)!);
+        File.WriteAllBytes(windowsProfile, []);
+
+        service.Enable(müller, false);
+
+        Assert.Equal(Encoding.UTF8.Preamble.ToArray(), File.ReadAllBytes(windowsProfile)[..3]);
+        Assert.Contains("Müller", File.ReadAllText(windowsProfile));
+    }
+
+    [Fact]
     public void RemoveCurrentUserSettingsCommitsOrRestores()
     {
         var service = new InstallationService(env);

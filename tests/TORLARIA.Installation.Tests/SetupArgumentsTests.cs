@@ -89,6 +89,15 @@ public sealed class SetupArgumentsTests
         Assert.Equal(Choices(original), Choices(reparsed));
     }
 
+    [Fact]
+    public void ModifyChosenAfterMigrateInnoIsReadBack()
+    {
+        var arguments = SetupArguments.Parse(["/migrate-inno"], false);
+        arguments.Action = SetupAction.Modify; // chosen on the Maintenance page
+
+        Assert.Equal(SetupAction.Modify, SetupArguments.Parse(arguments.ToCommandLine(false), false).Action);
+    }
+
     private static string Choices(SetupArguments a) => string.Join("|",
         a.Scope, a.Directory, a.LogPath, a.Action, a.Silent, a.Resume, a.AddToPath, a.StartMenuShortcut, a.DesktopShortcut,
         a.MigrateInno, a.PowerShellIntegration, a.PowerShellIntegrationSpecified, a.RepairPowerShellIntegration, a.RemoveSettings,

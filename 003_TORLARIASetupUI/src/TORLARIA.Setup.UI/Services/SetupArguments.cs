@@ -308,7 +308,7 @@ public sealed class SetupArguments
                 yield return "/no-desktop";
             }
 
-            if (MigrateInno)
+            if (MigrateInno && Action != SetupAction.Modify)
             {
                 yield return "/migrate-inno";
             }

@@ -46,7 +46,11 @@ public static class SetupLauncher
         }
         catch (Exception exception)
         {
-            MessageBox.Show("Could not open the setup log: " + exception.Message, title, MessageBoxButton.OK, MessageBoxImage.Error);
+            if (!arguments.Silent)
+            {
+                MessageBox.Show("Could not open the setup log: " + exception.Message, title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+
             return 1;
         }
 
@@ -300,7 +304,9 @@ public static class SetupLauncher
             arguments.Scope = installation.Scope;
         }
 
-        arguments.LogPath ??= log.Path;
+        // The copy runs in another working folder: give it full paths.
+        arguments.LogPath = log.Path;
+        arguments.Directory = installation.Directory;
         var temporary = Path.Combine(Path.GetTempPath(), "TORLARIA-uninstall-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temporary);
         var copy = Path.Combine(temporary, Path.GetFileName(launcher));
@@ -345,7 +351,11 @@ public static class SetupLauncher
             try
             {
                 using var parent = Process.GetProcessById(arguments.BootstrapParent!.Value);
-                parent.WaitForExit();
+                // A process started after this copy only reuses the launcher's ID.
+                if (parent.StartTime <= Process.GetCurrentProcess().StartTime)
+                {
+                    parent.WaitForExit();
+                }
             }
             catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Win32Exception)
             {

@@ -577,7 +577,8 @@ public sealed class SetupViewModel : Bindable
             string text;
             try
             {
-                text = File.ReadAllText(log.Path);
+                using (var reader = new StreamReader(new FileStream(log.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    text = reader.ReadToEnd();
             }
             catch (Exception) when (failureDetails is not null)
             {
@@ -612,7 +613,7 @@ public sealed class SetupViewModel : Bindable
             }
             if (Action is SetupAction.Install or SetupAction.Repair && payload is null)
                 throw new InvalidOperationException("The offline installation payload is missing. Build TORLARIASetup.exe with scripts/Build-Installer.ps1.");
-            arguments.Directory = Directory;
+            arguments.Directory = Path.GetFullPath(Directory);
             arguments.Scope = AllUsers ? InstallScope.AllUsers : InstallScope.CurrentUser;
             arguments.AddToPath = AddToPath;
             arguments.StartMenuShortcut = StartMenuShortcut;
