@@ -77,11 +77,11 @@ public sealed class PowerShellIntegrationTests : IDisposable
     public void AnExistingProfileWithoutAByteOrderMarkGetsOneForANonAsciiModulePath()
     {
         var service = new InstallationService(env).PowerShellIntegration;
-        string müller = Path.Combine(root, "Müller", "TORLARIA.PowerShellIntegration.psm1");
+        string nonAsciiModule = Path.Combine(root, "Müller", "TORLARIA.PowerShellIntegration.psm1");
         Directory.CreateDirectory(Path.GetDirectoryName(windowsProfile)!);
         File.WriteAllBytes(windowsProfile, []);
 
-        service.Enable(müller, false);
+        service.Enable(nonAsciiModule, false);
 
         Assert.Equal(Encoding.UTF8.Preamble.ToArray(), File.ReadAllBytes(windowsProfile)[..3]);
         Assert.Contains("Müller", File.ReadAllText(windowsProfile));

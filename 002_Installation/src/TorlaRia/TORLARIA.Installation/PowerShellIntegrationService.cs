@@ -95,7 +95,7 @@ public sealed class PowerShellIntegrationService(InstallationEnvironment env)
             byte[] bytes = File.Exists(path) ? File.ReadAllBytes(path) : Encoding.UTF8.Preamble.ToArray();
             var (text, encoding) = Decode(bytes);
             string updated = !enable ? Remove(text, modulePath) : Holds(text, modulePath) ? text : Append(Remove(text, null), modulePath);
-            // So does an existing profile without one, once its loader names a non-ASCII path.
+            // An existing profile without that mark gets one too, once its loader names a non-ASCII path.
             if (enable && encoding == Utf8 && !text.StartsWith('\uFEFF') && !Ascii.IsValid(Loader(modulePath)))
             {
                 updated = "\uFEFF" + updated;
