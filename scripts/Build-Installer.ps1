@@ -80,7 +80,7 @@ foreach ($file in Get-ChildItem -LiteralPath $app -Recurse -File -Force) {
 }
 
 # 2. TORLARIAUninstall.exe runs alone (it is copied to a temporary folder at uninstall time): only the .exe.
-$uninstallerProject = Join-Path $repoRoot '001_TORLARIAInstaller/src/TORLARIA.Uninstaller/TORLARIA.Uninstaller.csproj'
+$uninstallerProject = Join-Path $repoRoot 'src/TORLARIA.Uninstaller/TORLARIA.Uninstaller.csproj'
 Publish-SingleFile $uninstallerProject (Join-Path $publish 'uninstaller') @()
 Copy-Item -LiteralPath (Join-Path (Join-Path $publish 'uninstaller') 'TORLARIAUninstall.exe') -Destination (Join-Path $stage 'TORLARIAUninstall.exe') -Force
 
@@ -106,7 +106,7 @@ $manifest = [ordered]@{ version = $Version; runtimeIdentifier = 'win-x64'; total
 [System.IO.File]::WriteAllText($manifestPath, (ConvertTo-Json -InputObject $manifest -Depth 5), (New-Object System.Text.UTF8Encoding($false)))
 
 # 4. TORLARIASetup.exe with the payload embedded.
-$installerProject = Join-Path $repoRoot '001_TORLARIAInstaller/src/TORLARIA.Installer/TORLARIA.Installer.csproj'
+$installerProject = Join-Path $repoRoot 'src/TORLARIA.Installer/TORLARIA.Installer.csproj'
 Publish-SingleFile $installerProject (Join-Path $publish 'installer') @("-p:PayloadManifest=$manifestPath", "-p:PayloadArchive=$zipPath")
 $setup = Join-Path $out 'TORLARIASetup.exe'
 Copy-Item -LiteralPath (Join-Path (Join-Path $publish 'installer') 'TORLARIASetup.exe') -Destination $setup -Force
