@@ -175,7 +175,6 @@ public sealed class InstallationService
             Report(progress,86,options.StartMenuShortcut||options.DesktopShortcut?"Applying selected TORLARIA shortcuts...":previous?.Shortcuts.Count>0?"Removing previously owned TORLARIA shortcuts...":"Shortcut creation is disabled by selection.");
             InstallShortcuts(tx,record,previous,token,false,options.RepairExisting);
             token.ThrowIfCancellationRequested();
-            token.ThrowIfCancellationRequested();
             Report(progress,92,"Recording installed version and file ownership...");
 
             string manifest=Path.Combine(tx.Stage,".torlaria-install.json");
@@ -332,7 +331,6 @@ public sealed class InstallationService
                 RegistryValueSnapshot? path=WindowsIntegration.ReadPath(env,installation.Scope);
                 if(WindowsIntegration.ContainsOwnedPath(path?.Text,directory))tx.SetPath(path,WindowsIntegration.RemovePath(path,directory,installation.PathReusedTrailingSeparator));
             }
-            token.ThrowIfCancellationRequested();
             token.ThrowIfCancellationRequested();
             if(removeSettings)Report(progress,80,"MidiX preferences are preserved; TORLARIA has no removable application settings.");
             Report(progress,88,"Removing Installed Apps registration...");

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TORLARIA.Installation.Tests;
 
-/// <summary>Each service job, end to end, in an isolated environment with a payload built here.</summary>
+/// <summary>Each service operation, end to end, in an isolated environment with a payload built here.</summary>
 public sealed class InstallationServiceTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "torlaria-tests-" + Guid.NewGuid().ToString("N"));

@@ -36,7 +36,7 @@ public sealed class SetupArguments
     /// <summary>True when the user explicitly selected a scope.</summary>
     public bool ScopeSpecified { get; private set; }
 
-    /// <summary>Requests the PATH command-line option.</summary>
+    /// <summary>Adds the installation folder to PATH. On by default.</summary>
     public bool AddToPath { get; set; } = true;
 
     /// <summary>True when PATH was requested on or off explicitly.</summary>
@@ -76,7 +76,7 @@ public sealed class SetupArguments
     /// <summary>Removes user TORLARIA settings during uninstall.</summary>
     public bool RemoveSettings { get; set; }
 
-    /// <summary>Optional log path. Null leaves logging disabled.</summary>
+    /// <summary>Optional log path. Null selects a new log under %LOCALAPPDATA%\TORLARIA\SetupLogs.</summary>
     public string? LogPath { get; set; }
 
     /// <summary>Directory whose rendered window screenshots are written before the process returns.</summary>

@@ -781,12 +781,11 @@ public sealed class SetupViewModel : Bindable
         DesktopShortcut = OpenFolderAfter = RemoveSettings = MigrateInno = false;
         var existingPreview = state is SetupPreviewState.Maintenance or SetupPreviewState.Modify or SetupPreviewState.Repair or SetupPreviewState.Remove;
         installed = existingPreview ? new InstallationRecord { Directory = Directory, Version = version, Scope = InstallScope.AllUsers, Options = new InstallOptions { Directory = Directory, Scope = InstallScope.AllUsers, AddToPath = true, StartMenuShortcut = true } } : null;
-        IReadOnlyList<InstallationRecord> maintenanceInstallations = installed is null ? [] :
+        MaintenanceInstallations = installed is null ? [] :
         [
             installed,
             new InstallationRecord { Directory = @"C:\Users\Example\AppData\Local\Programs\TORLARIA", Version = version, Scope = InstallScope.CurrentUser, Options = new InstallOptions { Directory = @"C:\Users\Example\AppData\Local\Programs\TORLARIA", Scope = InstallScope.CurrentUser, AddToPath = true, StartMenuShortcut = true } }
         ];
-        MaintenanceInstallations = maintenanceInstallations;
         Changed(nameof(MaintenanceInstallations));
         Changed(nameof(SelectedInstallation));
         Changed(nameof(CanSelectInstallation));
