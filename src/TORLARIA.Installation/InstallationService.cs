@@ -30,9 +30,7 @@ public sealed class InstallationService
             using (RegistryKey hive=env.OpenHive(scope,RegistryView.Registry64)) {
                 using (RegistryKey? primary=hive.OpenSubKey(env.RegistryKeyPath)) {
                     string? directory=primary?.GetValue("InstallLocation") as string;
-                    if(directory!=null) {
-                    if(env.IsIsolated && (Enum.TryParse(primary?.GetValue("TORLARIAScope") as string, out InstallScope registeredScope) ? registeredScope : default)!=scope)
-                        continue;
+                    if(directory!=null && !(env.IsIsolated && (Enum.TryParse(primary?.GetValue("TORLARIAScope") as string, out InstallScope registeredScope) ? registeredScope : default)!=scope)) {
                     InstallationRecord? record;
                     try {
                         record=ReadInstallation(directory);

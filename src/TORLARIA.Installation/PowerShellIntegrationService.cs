@@ -94,6 +94,12 @@ public sealed class PowerShellIntegrationService(InstallationEnvironment env)
             // A new profile starts with a UTF-8 byte order mark so Windows PowerShell reads a non-ASCII path correctly.
             byte[] bytes = File.Exists(path) ? File.ReadAllBytes(path) : Encoding.UTF8.Preamble.ToArray();
             var (text, encoding) = Decode(bytes);
+            // A profile read as Latin-1 keeps its bytes, so it cannot hold a module path with characters beyond that code page.
+            if (enable && encoding == Encoding.Latin1 && Loader(modulePath).Any(c => c > '\u00FF'))
+            {
+                diagnostics.Add($"The {profile.Edition} profile is not saved as UTF-8 and cannot name the module path ({modulePath}); its TORLARIA loader was not added.");
+                continue;
+            }
             string updated = !enable ? Remove(text, modulePath) : Holds(text, modulePath) ? text : Append(Remove(text, null), modulePath);
             // An existing profile without that mark gets one too, once its loader names a non-ASCII path.
             if (enable && encoding == Utf8 && !text.StartsWith('\uFEFF') && !Ascii.IsValid(Loader(modulePath)))
