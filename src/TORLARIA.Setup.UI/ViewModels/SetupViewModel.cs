@@ -473,7 +473,7 @@ public sealed class SetupViewModel : Bindable
 
     private void RefreshNavigation()
     {
-        foreach (var name in new[] { nameof(ShowNext), nameof(ShowCancel), nameof(ShowBack), nameof(NextLabel), nameof(FooterNote), nameof(NeedsElevation), nameof(StatusAnnouncement), nameof(VersionDescription), nameof(ProgressTitle) })
+        foreach (var name in new[] { nameof(ShowNext), nameof(ShowCancel), nameof(ShowBack), nameof(NextLabel), nameof(FooterNote), nameof(NeedsElevation), nameof(StatusAnnouncement), nameof(VersionDescription), nameof(MaintenanceDescription), nameof(ProgressTitle) })
             Changed(name);
         NextCommand.Refresh();
         BackCommand.Refresh();
